@@ -97,7 +97,7 @@ namespace NationalInstruments.Skyline.SaltMaster
                 // The YAML value is read as a string and parsed; a parse failure throws
                 // FormatException, which the filter does not list, so it escapes rather than
                 // falling back to 4506.
-                var masterConfiguration = deserializer.Deserialize<Dictionary<string, object>>(File.OpenText(saltConfigurationPath));
+                var masterConfiguration = deserializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(saltConfigurationPath));
                 return int.Parse((string)masterConfiguration["ret_port"]);
             }
             catch (SystemException ex) when (ex is KeyNotFoundException || ex is InvalidCastException || ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is ArgumentNullException)
@@ -111,10 +111,12 @@ namespace NationalInstruments.Skyline.SaltMaster
         {
             try
             {
-                var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                // A completed TCP connect is the only readiness test; nothing is sent over the
-                // socket.
-                socket.Connect("localhost", port);
+                using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    // A completed TCP connect is the only readiness test; nothing is sent over the
+                    // socket.
+                    socket.Connect("localhost", port);
+                }
             }
             catch (SocketException)
             {
@@ -133,7 +135,7 @@ namespace NationalInstruments.Skyline.SaltMaster
             // the default under Program Files, intact.
             process.StartInfo = new ProcessStartInfo("cmd.exe", $"/c \"{path}\"");
             process.StartInfo.CreateNoWindow = true;
-            process.StartInfo.UseShellExecute = true;
+            process.StartInfo.UseShellExecute = false;
             process.StartInfo.ErrorDialog = false;
             process.Exited += (object o, EventArgs e) =>
             {
