@@ -55,7 +55,7 @@ namespace NationalInstruments.Skyline.SaltMaster
             _saltApiProcess = new Process();
 
             Launch(_saltMasterProcess, SaltMasterPath);
-            int saltMasterRetPort = GetSaltMasterPublisherPort();
+            int saltMasterRetPort = GetSaltMasterRetPort();
             bool isSaltMasterUp = TryConnectToSaltMaster(saltMasterRetPort);
             if (!isSaltMasterUp)
             {
@@ -84,7 +84,7 @@ namespace NationalInstruments.Skyline.SaltMaster
             return false;
         }
 
-        private int GetSaltMasterPublisherPort()
+        private int GetSaltMasterRetPort()
         {
             try
             {
